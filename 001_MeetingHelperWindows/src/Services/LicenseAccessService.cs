@@ -77,29 +77,27 @@ public sealed class LicenseAccessService : ILaunchAccessGate
 
     public Task<LicenseAccessResult> ValidateAsync(CancellationToken cancellationToken = default)
     {
-        WindowsTrialDeviceIdentity.TryCreateRequestFields("validate", TrialDeviceDigest(), out var trialFields);
-        var fields = new Dictionary<string, object>(trialFields);
-        AddSavedLicenseKey(fields);
-        return SendAsync("validate", fields, cancellationToken);
+        WindowsTrialDeviceIdentity.TryCreateRequestFields("validate", TrialDeviceDigest(), out var fields);
+        return SendAsync("validate", new Dictionary<string, object>(fields), sendSavedKey: true, cancellationToken);
     }
 
     public Task<LicenseAccessResult> StartTrialAsync(CancellationToken cancellationToken = default)
     {
         if (!WindowsTrialDeviceIdentity.TryCreateRequestFields("trial", TrialDeviceDigest(), out var fields))
             return Task.FromResult(new LicenseAccessResult(false, false, "A trial can't be started on this PC because its Windows device identity could not be read."));
-        return SendAsync("trial", new Dictionary<string, object>(fields), cancellationToken);
+        return SendAsync("trial", new Dictionary<string, object>(fields), cancellationToken: cancellationToken);
     }
 
     public async Task<LicenseAccessResult> RedeemVoucherAsync(string code, CancellationToken cancellationToken = default)
     {
-        var result = await SendAsync("voucher", new Dictionary<string, object> { ["voucher_code"] = code }, cancellationToken, code);
+        var result = await SendAsync("voucher", new Dictionary<string, object> { ["voucher_code"] = code }, false, cancellationToken, code);
         if (result.Success && !string.IsNullOrEmpty(result.ReusableLicenseKey)) SaveLicenseKey(result.ReusableLicenseKey);
         return result;
     }
 
     public async Task<LicenseAccessResult> ActivateLicenseKeyAsync(string key)
     {
-        var result = await SendAsync("activate", new Dictionary<string, object> { ["license_key"] = key }, default, key);
+        var result = await SendAsync("activate", new Dictionary<string, object> { ["license_key"] = key }, false, default, key);
         if (result.Success) SaveLicenseKey(key);
         return result;
     }
@@ -113,20 +111,10 @@ public sealed class LicenseAccessService : ILaunchAccessGate
             : result with { CheckoutUrl = null };
     }
 
-    public Task<LicenseAccessResult> LoadDevicesAsync()
-    {
-        var fields = new Dictionary<string, object>();
-        AddSavedLicenseKey(fields);
-        return SendAsync("devices", fields);
-    }
+    public Task<LicenseAccessResult> LoadDevicesAsync() => SendAsync("devices", new Dictionary<string, object>(), sendSavedKey: true);
 
     public Task<LicenseAccessResult> DeactivateDeviceAsync(string deviceId)
-    {
-        var fields = new Dictionary<string, object>();
-        AddSavedLicenseKey(fields);
-        fields["device_id"] = deviceId;
-        return SendAsync("deactivate", fields);
-    }
+        => SendAsync("deactivate", new Dictionary<string, object> { ["device_id"] = deviceId }, sendSavedKey: true);
 
     public Task<LicenseAccessResult> ExportPrivacyDataAsync() => SendAsync("export", new Dictionary<string, object>());
 
@@ -154,7 +142,8 @@ public sealed class LicenseAccessService : ILaunchAccessGate
 
     public string? ReadSavedLicenseKeyForExplicitCopy() => ReadSavedLicenseKey();
 
-    private async Task<LicenseAccessResult> SendAsync(string action, Dictionary<string, object> fields, CancellationToken cancellationToken = default, params string[] secrets)
+    private async Task<LicenseAccessResult> SendAsync(string action, Dictionary<string, object> fields, bool sendSavedKey = false,
+        CancellationToken cancellationToken = default, params string[] secrets)
     {
         if (_http.BaseAddress is null)
             return new LicenseAccessResult(false, false, "The licensing service is not configured. Protected launch features stay locked; backups and Zoom Web App remain available.");
@@ -164,14 +153,16 @@ public sealed class LicenseAccessService : ILaunchAccessGate
         var body = new Dictionary<string, object> { ["installation_id"] = _state.InstallationId };
         foreach (var (name, item) in CommerceRequestPolicy.Metadata(_state.AnalyticsOptIn, _state.DeviceName, Platform)) body[name] = item;
         foreach (var (name, item) in fields) body[name] = item;
-        var allSecrets = secrets.Append(_state.InstallationId).Append(ReadSavedLicenseKey() ?? string.Empty).ToArray();
+        var savedKey = ReadSavedLicenseKey();
+        if (sendSavedKey && !string.IsNullOrEmpty(savedKey)) body["license_key"] = savedKey;
         try
         {
             using var response = await _http.PostAsJsonAsync("v1/" + action, body, cancellationToken);
             var answer = await response.Content.ReadFromJsonAsync<ServiceAnswer>(cancellationToken);
             if (answer is null) return new LicenseAccessResult(false, false, CommerceRequestPolicy.SafeServiceMessage(null));
             var success = response.IsSuccessStatusCode && answer.Success;
-            var message = CommerceRequestPolicy.SafeServiceMessage(answer.Message, allSecrets.Append(answer.LicenseKey ?? string.Empty).ToArray());
+            var message = CommerceRequestPolicy.SafeServiceMessage(answer.Message,
+                [.. secrets, _state.InstallationId, savedKey ?? string.Empty, answer.LicenseKey ?? string.Empty]);
             return new LicenseAccessResult(success, response.IsSuccessStatusCode && answer.Active, message, answer.Kind, answer.ExpiresAt,
                 answer.CheckoutUrl, answer.LicenseKey, answer.Devices, answer.ActivationLimit,
                 answer.Export is { ValueKind: not JsonValueKind.Null } export ? export.GetRawText() : null);
@@ -180,11 +171,6 @@ public sealed class LicenseAccessService : ILaunchAccessGate
         {
             return new LicenseAccessResult(false, false, CommerceRequestPolicy.SafeServiceMessage(null));
         }
-    }
-
-    private void AddSavedLicenseKey(Dictionary<string, object> fields)
-    {
-        if (ReadSavedLicenseKey() is { Length: > 0 } key) fields["license_key"] = key;
     }
 
     private string? ReadSavedLicenseKey() => File.Exists(_keyPath)
