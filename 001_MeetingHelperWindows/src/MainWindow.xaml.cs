@@ -45,7 +45,7 @@ public partial class MainWindow : Window
         CopySavedKeyButton.IsEnabled = Commerce.HasSavedLicenseKey;
         AgreeTermsButton.IsEnabled = AgreeTermsCheckBox.IsChecked == true
             && !string.IsNullOrWhiteSpace(TermsTextBlock.Text)
-            && Commerce.HasCurrentTermsAcceptance;
+            && !Commerce.HasCurrentTermsAcceptance;
     }
 
     public void BringToFront()
