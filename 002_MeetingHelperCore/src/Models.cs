@@ -1,7 +1,3 @@
-using System.Text.Json.Serialization;
-using System.Buffers.Binary;
-using System.Security.Cryptography;
-using System.Security.Principal;
 namespace MeetingHelper.Core;
 public sealed record BackupInfo(string Id,string BackupPath,DateTimeOffset CreatedUtc,bool HasData);
 public static class CommerceRequestPolicy

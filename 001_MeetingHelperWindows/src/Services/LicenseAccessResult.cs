@@ -1,9 +1,3 @@
-using System;
-using System.Net.Http;
-using System.Net.Http.Json;
-using System.Text.Json;
-using System.Text.Json.Serialization;
-
 namespace MeetingHelper.Windows.Services;
 
 /// <summary>
