@@ -18,7 +18,7 @@ public sealed class SliderToStart : Control
     /// </summary>
     private const double LaunchThreshold = 0.85;
     private Thumb? _thumb;
-    private System.Windows.Controls.Border? _progressFill;
+    private Border? _progressFill;
     private TextBlock? _trackLabel;
     private double _progress;
     private bool _endpointLatched;
@@ -47,7 +47,7 @@ public sealed class SliderToStart : Control
         }
 
         _thumb = GetTemplateChild("PART_Thumb") as Thumb;
-        _progressFill = GetTemplateChild("ProgressFill") as System.Windows.Controls.Border;
+        _progressFill = GetTemplateChild("ProgressFill") as Border;
         _trackLabel = GetTemplateChild("TrackLabel") as TextBlock;
         if (_thumb is not null)
         {
