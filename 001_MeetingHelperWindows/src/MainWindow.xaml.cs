@@ -350,7 +350,6 @@ No data was uploaded.
         StartTrialButton.IsEnabled = false;
         RedeemVoucherButton.IsEnabled = false;
         RestoreSelectedButton.IsEnabled = false;
-        RestoreSelectedButton.IsEnabled = false;
         StatusText.SetResourceReference(TextBlock.ForegroundProperty, "MutedInk");
         StatusText.Text = message;
         return true;
@@ -400,8 +399,8 @@ No data was uploaded.
         PresentLicenseResult(result);
     }
 
-    private void MainWindow_Activated(object sender, EventArgs e) => _foregroundStartedAt = DateTimeOffset.UtcNow;
-    private void MainWindow_Deactivated(object sender, EventArgs e) => RecordForegroundUse();
+    private void MainWindow_Activated(object? sender, EventArgs e) => _foregroundStartedAt = DateTimeOffset.UtcNow;
+    private void MainWindow_Deactivated(object? sender, EventArgs e) => RecordForegroundUse();
 
     private void RecordForegroundUse()
     {
